@@ -96,8 +96,7 @@ namespace GenericPopulator
 
             // Compile the lambda and get a
             //   delegate that can be invoked
-            Delegate del = lambda.Compile();
-            return (Func<SqlDataReader, T>)del;
+            return lambda.Compile();
         }
 
         private Dictionary<string, string> GetColumnNames(PropertyInfo[] properties)
