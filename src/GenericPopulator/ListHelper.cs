@@ -80,16 +80,10 @@ namespace GenericPopulator
                 }
             }
 
-            var lVal = sqlvar;
-
-            // Add LVal binding
-            bindings.Add(lVal);
-
-            // Define the return type
-            var returnType = sqlvar.Type;
+            bindings.Add(sqlvar);
 
             // Create a block expression
-            var block = Expression.Block(returnType, new[] { sqlvar }, bindings.ToArray());
+            var block = Expression.Block(sqlvar.Type, new[] { sqlvar }, bindings.ToArray());
 
             // Create a lambda
             var lambda = Expression.Lambda<Func<SqlDataReader, T>>(block, readerParam);
