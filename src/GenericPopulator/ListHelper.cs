@@ -21,7 +21,7 @@ namespace GenericPopulator
 
         public List<T> SortList(List<T> listToSort, string propertyName, bool ascending)
         {
-            var properties = typeof(T).GetProperties().ToList().Select(p => p.Name).ToList();
+            var properties = typeof(T).GetProperties().Select(p => p.Name).ToList();
 
             if (!properties.Contains(propertyName)) throw new ArgumentOutOfRangeException("There is no property named: " + propertyName);
 
